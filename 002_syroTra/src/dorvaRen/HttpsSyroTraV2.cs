@@ -33,7 +33,7 @@ namespace dorvaRen
                 // Returning without sending leaves the client waiting until the connection closes.
                 return;
             }
-            HttpResponse httpResponse = _httpSyroTraV2.OnReceivedRequest(request, Response, true, this);
+            HttpResponse httpResponse = _httpSyroTraV2.OnReceivedRequest(request, Response, false, this);
             this.SendResponseAsync(httpResponse);
 
             App.Log.Debug("HttpLanlalixSessionV2.OnReceivedRequest () - Stop");

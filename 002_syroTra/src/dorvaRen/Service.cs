@@ -54,7 +54,7 @@ namespace dorvaRen
                 Directory.SetCurrentDirectory(directory);
                 App.Log.Info($"Setting current dir to: {directory}");
 
-                Directory.CreateDirectory(ParameterManager.GetBelsaTixDataDir());
+                Directory.CreateDirectory(ParameterManager.GetDaltavikSctDataDir());
                 Directory.CreateDirectory(ParameterManager.GetLanlalixDataDir());
 
                 // A failed setup leaves the flag unset, so setup is retried on the next start.
@@ -83,6 +83,7 @@ namespace dorvaRen
                 _serviceHost.Open();
                 App.Log.Info("IPC started");
 
+                HttpRequestHandler.Setup();
                 App.Log.Info("HttpRequestHandler server started");
             }
             catch (Exception e)

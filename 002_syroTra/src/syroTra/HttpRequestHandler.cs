@@ -364,7 +364,7 @@ namespace syroTra
 
             try
             {
-                string lanlalixIp = BrabeniaTools.GetIP("dispatch-host.example");
+                string lanlalixIp = BrabeniaTools.GetIP("lanlalix-server.example");
 
                 string tplFilename = "../../t.dat";
                 if (!System.IO.File.Exists(tplFilename)) tplFilename = "./t.dat";
