@@ -160,7 +160,7 @@ namespace Tests
         public void IpcRegistersKeepsAliveAndUnregistersTerminals()
         {
             var ipc = Clients.Ipc();
-            new System.Threading.Mutex(false, "Global\\lanlalix_T-ipc");
+            var terminalMutex = new System.Threading.Mutex(false, "Global\\lanlalix_T-ipc");
 
             Assert.True(ipc.InfoReq("terminal 1.0"));
             Assert.Equal(0, ipc.PackageEnableLoopback("Example.App_1"));
@@ -173,6 +173,7 @@ namespace Tests
             TidManager.GetTidObj("T-ipc")._callBack = new FakeTerminal();
             Assert.Equal(0, ipc.UnRegisterTerminal("T-ipc"));
             Assert.Equal(-1, ipc.KeepAlive("T-ipc"));
+            GC.KeepAlive(terminalMutex);
         }
 
         [Fact]
