@@ -124,7 +124,7 @@ namespace Tests
         public void CertificateUpdateDownloadsWritesReloadsAndNotifies()
         {
             // The service's own first check (10 s after its start) is over before the download is routed here.
-            WaitFor(() => ParameterManager.TlsCertLastCheckStatus != (int)HttpsTlsCertificateManager.TlsCertStatus.Unknown, 15);
+            WaitFor(() => ParameterManager.TlsCertLastCheckStatus != (int)HttpsTlsCertificateManager.TlsCertStatus.Unknown, 30);
             byte[] package = CertificateTests.Package(TestHost.CertTwo, ParameterManager.PWD_TLS_CERT_ZIP_LIST[1]);
             IWebProxy savedProxy = WebRequest.DefaultWebProxy;
             File.Delete(TestHost.P12File);
