@@ -29,6 +29,7 @@ namespace Tests
 
             Assert.Contains("lanlalix " + ParameterManager.LANLALIX_VERSION, page);
             Assert.Contains("<TD>HTTP server started</TD><TD>1</TD>", page);
+            Assert.Contains("<TD>HTTPS request</TD><TD>0</TD>", page);
             Assert.Contains("<TD>HTTPS server started</TD><TD>1 (rs: ", page);
             Assert.Contains(HttpsTlsCertificateManager.Instance.GetTlsCert().GetSerialNumberString() + " (ok: 1)", page);
             Assert.Contains("<TR><TD>1</TD><TD>1</TD><TD>T-status</TD>", page);
@@ -118,6 +119,7 @@ namespace Tests
 
             Assert.Equal(expected, Clients.HttpsCertificateSerial());
             Assert.Equal(0, (int)Clients.Json("/system?cmd=sysinfo", https: true)["status"]);
+            Assert.Contains("<TD>HTTPS request</TD><TD>1</TD>", Clients.Request("/", https: true));
         }
 
         [Fact]
