@@ -19,7 +19,7 @@ namespace Tests
         /// <summary>
         /// The whole response, status line and headers included.
         /// </summary>
-        public static string Request(string path, string method = "GET", bool https = false, IPAddress from = null)
+        public static string Request(string path, string method = "GET", bool https = false, IPAddress from = null, string body = "")
         {
             using (TcpClient client = new TcpClient(new IPEndPoint(from ?? IPAddress.Loopback, 0)))
             {
@@ -32,15 +32,15 @@ namespace Tests
                     sslStream.AuthenticateAsClient("lanlalix-server.example", null, SslProtocols.Tls12, false);
                     stream = sslStream;
                 }
-                byte[] request = Encoding.ASCII.GetBytes(method + " " + path + " HTTP/1.1\r\nHost: 127.0.0.1\r\nConnection: close\r\n\r\n");
+                byte[] request = Encoding.ASCII.GetBytes(method + " " + path + " HTTP/1.1\r\nHost: 127.0.0.1\r\nConnection: close\r\nContent-Length: " + body.Length + "\r\n\r\n" + body);
                 stream.Write(request, 0, request.Length);
                 return new StreamReader(stream, Encoding.UTF8).ReadToEnd();
             }
         }
 
-        public static JObject Json(string path, bool https = false)
+        public static JObject Json(string path, bool https = false, string body = "")
         {
-            string response = Request(path, "GET", https);
+            string response = Request(path, body == "" ? "GET" : "POST", https, null, body);
             return JObject.Parse(response.Substring(response.IndexOf("\r\n\r\n") + 4));
         }
 

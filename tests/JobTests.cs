@@ -86,10 +86,13 @@ namespace Tests
             });
 
             JObject answer = Clients.Json("/pcsc?cmd=read&a=5&tid=T-forward");
+            JObject posted = Clients.Json("/pcsc", body: "{\"cmd\":\"read\",\"a\":6,\"tid\":\"T-forward\"}");
             JObject unknown = Clients.Json("/pcsc?cmd=read&tid=T-unknown");
 
             Assert.Equal("/pcsc?cmd=read&a=5&tid=T-forward", (string)answer["uri"]);
             Assert.Equal(5, (int)answer["a"]);
+            Assert.Equal("/pcsc", (string)posted["uri"]);
+            Assert.Equal(6, (int)posted["a"]);
             Assert.True(lockedDuringCall);
             Assert.Equal(-50, (int)unknown["status"]);
             Assert.Equal("TidNotValid", (string)unknown["status_desc"]);
@@ -100,15 +103,19 @@ namespace Tests
         {
             string jsonp = Clients.Request("/system?cmd=check&callback=jQuery_1.cb");
             string invalid = Clients.Request("/system?cmd=check&callback=alert(1)");
+            ParameterManager.SetParam(ParameterManager.StorageType.System, ParameterManager.REG_ENT_CORS_ORIGIN, "https://shop.example");
             string preflight = Clients.Request("/system", "OPTIONS");
+            string allowed = Clients.Request("/system?cmd=check");
 
             Assert.Contains("\r\n\r\njQuery_1.cb({", jsonp);
             Assert.EndsWith("});", jsonp);
-            Assert.Contains("Access-Control-Allow-Origin: *", jsonp);
+            Assert.DoesNotContain("Access-Control-Allow-Origin", jsonp);
+            Assert.DoesNotContain("Access-Control-Allow-Origin", invalid);
             Assert.StartsWith("HTTP/1.1 500", invalid);
             Assert.StartsWith("HTTP/1.1 200", preflight);
-            Assert.Contains("Access-Control-Allow-Origin: *", preflight);
+            Assert.Contains("Access-Control-Allow-Origin: https://shop.example\r\n", preflight);
             Assert.Contains("Access-Control-Max-Age: 600", preflight);
+            Assert.Contains("Access-Control-Allow-Origin: https://shop.example\r\n", allowed);
             Assert.Equal("", Clients.Request("/system?cmd=check", from: IPAddress.Parse("127.0.0.2")));
         }
 
@@ -134,6 +141,7 @@ namespace Tests
             {
                 WebRequest.DefaultWebProxy = new WebProxy("127.0.0.1", certServer.Port);
                 ServicePointManager.ServerCertificateValidationCallback = (sender, cert, chain, errors) => true;
+                ParameterManager.SetParamInt(ParameterManager.StorageType.System, ParameterManager.REG_ENT_TLS_CERT_CHECK_FOR_NEW, 5);
                 var manager = new HttpsTlsCertificateManager();
                 X509Certificate2 notified = null;
                 manager.HttpsSslCertificateChanged += cert => notified = cert;
@@ -146,10 +154,17 @@ namespace Tests
                     Assert.Equal(new X509Certificate2(TestHost.CertTwo, HttpsTlsCertificateManager.CERT_PW).GetSerialNumberString(), notified.GetSerialNumberString());
                     Assert.Equal("ok", ParameterManager.TlsCertLastCheckStatusInfo);
                     Assert.Contains("<TD>TLS certificate last check</TD><TD>" + ParameterManager.TlsCertLastCheckDateTime + ": 0 ok</TD>", Clients.Request("/"));
+
+                    // A broken package keeps the certificate loaded before, and is written only once.
+                    certServer.Body = CertificateTests.Package(new byte[] { 1, 2, 3 }, ParameterManager.PWD_TLS_CERT_ZIP_LIST[1]);
+                    WaitFor(() => ParameterManager.TlsCertLastCheckStatus == (int)HttpsTlsCertificateManager.TlsCertStatus.ErrorSetup, 30);
+                    Assert.Equal(notified.GetSerialNumberString(), manager._x509Certificate.GetSerialNumberString());
+                    WaitFor(() => ParameterManager.TlsCertLastCheckStatus == (int)HttpsTlsCertificateManager.TlsCertStatus.NoNewTlsCertificate, 30);
                 }
                 finally
                 {
                     manager.Stop();
+                    ParameterManager.SetParamInt(ParameterManager.StorageType.System, ParameterManager.REG_ENT_TLS_CERT_CHECK_FOR_NEW, ParameterManager.REG_ENT_TLS_CERT_CHECK_FOR_NEW_DEF);
                     WebRequest.DefaultWebProxy = savedProxy;
                     ServicePointManager.ServerCertificateValidationCallback = null;
                     File.WriteAllBytes(TestHost.P12File, TestHost.CertOne);
@@ -188,10 +203,12 @@ namespace Tests
             {
                 Assert.IsType<RegistryParameterStorageProvider>(ParameterManager.__parameterStorageProvider);
                 Assert.Equal(ParameterManager.REG_ENT_LIC_REMOTE_SESSIONS_DEF, ParameterManager.GetLicRemoteSessionsCount());
-                ParameterManager.SetParamInt(ParameterManager.StorageType.System, ParameterManager.REG_ENT_LIC_REMOTE_SESSIONS, 3);
+                Assert.True(ParameterManager.SetParamInt(ParameterManager.StorageType.System, ParameterManager.REG_ENT_LIC_REMOTE_SESSIONS, 3));
+                Assert.True(ParameterManager.SetLanguageID("en"));
                 ParameterManager.TlsCertLastCheckStatusInfo = "checked";
 
                 Assert.Equal(3, ParameterManager.GetLicRemoteSessionsCount());
+                Assert.Equal("en", ParameterManager.GetLanguageID());
                 Assert.Equal("checked", ParameterManager.TlsCertLastCheckStatusInfo);
                 Assert.Equal(ParameterManager.REG_ENT_LIC_FAST_USER_SWITCHING_DEF, ParameterManager.GetLicFastUserSwitchingCount());
             }

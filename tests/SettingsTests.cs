@@ -16,23 +16,25 @@ namespace Tests
         public void IniFileProviderReadsTextAndNumbersAndRewritesTheWholeFile()
         {
             string file = Path.Combine(TestHost.TempDir, "rules.ini");
-            File.WriteAllText(file, "# comment\r\n[section]\r\nName = \"a \"b\"\"\r\nCount=7\r\nTwo=1=2\r\nnoequals\r\ncount=8\r\n");
+            File.WriteAllText(file, "# comment\r\n[section]\r\nName = \"a \"b\"\"\r\nCount=7\r\nUrl=\"a=b\"\r\nnoequals\r\ncount=8\r\n");
             var provider = new IniFileParameterStorageProvider(file);
 
             Assert.Equal("a \"b\"", provider.GetParam(System, "NAME", "x"));
             Assert.Equal(7, provider.GetParamInt(System, "count", 0));
-            Assert.Equal("x", provider.GetParam(System, "two", "x"));
+            Assert.Equal("a=b", provider.GetParam(System, "url", "x"));
             Assert.Null(provider.GetParam(System, "count", "x"));
             Assert.Equal(0, provider.GetParamInt(System, "name", 5));
 
             Assert.True(provider.SetParam(ParameterManager.StorageType.Private, "Lang", "de"));
             Assert.True(provider.SetParamInt(System, "Level", 3));
-            Assert.Equal("name=\"a \"b\"\"\ncount=7\nlang=\"de\"\nlevel=3\n", File.ReadAllText(file));
+            Assert.Equal("name=\"a \"b\"\"\ncount=7\nurl=\"a=b\"\nlang=\"de\"\nlevel=3\n", File.ReadAllText(file));
 
             File.WriteAllText(file, "a=1\nb=oops\nc=3\n");
             provider = new IniFileParameterStorageProvider(file);
             Assert.Equal(1, provider.GetParamInt(System, "a", 0));
-            Assert.Equal(9, provider.GetParamInt(System, "c", 9));
+            Assert.Equal(3, provider.GetParamInt(System, "c", 9));
+            Assert.True(provider.SetParamInt(System, "d", 4));
+            Assert.Equal("a=1\nc=3\nd=4\n", File.ReadAllText(file));
         }
 
         [Fact]
@@ -64,6 +66,10 @@ namespace Tests
         public void MemBlockComparesContentAndPrintsHex()
         {
             var block = new MemBlock(new byte[] { 0x0a, 0xff });
+            var bits = new MemBlock(new byte[] { 0x00 });
+            bits.SetBit(1, true);
+            Assert.Equal(1, bits.GetBit(1));
+            Assert.Equal(0, bits.GetBit(6));
 
             Assert.True(block == new MemBlock("0a ff"));
             Assert.False(block != new MemBlock("0AFF"));

@@ -1,6 +1,10 @@
 using System;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.ServiceModel;
+using System.Threading;
+using dorvaRen;
 using fenriZa;
 using Newtonsoft.Json.Linq;
 using syroTra;
@@ -67,7 +71,7 @@ namespace Tests
             AddTerminal("T-remote", 2);
             AssertTidMode(0, "T-remote");
             AddTerminal("T-remote2", 3);
-            AssertTidMode(0, "multiple");
+            AssertTidMode(-51, "multiple");
 
             ParameterManager.SetParam(ParameterManager.StorageType.System, ParameterManager.REG_ENT_TID_MODE, "T-fixed");
             AssertTidMode(0, "T-fixed");
@@ -112,6 +116,35 @@ namespace Tests
             Assert.Equal(7, (int)bySid["status"]);
             Assert.Equal(-50, (int)broken["status"]);
             Assert.Null(TidManager.GetTidObj("T-broken"));
+        }
+
+        private class RecordingProcessor : IHttpServerProcessor
+        {
+            public string RequestData;
+
+            public HttpSyroTraResponse Process(HttpSyroTraRequest request)
+            {
+                RequestData = request._requestData;
+                return new HttpSyroTraResponse { _responseData = "{}", _contentType = "application/javascript" };
+            }
+        }
+
+        [Fact]
+        public void ListenerServerListensFromStartPassesPostBodiesAndStops()
+        {
+            var processor = new RecordingProcessor();
+            var server = (IHttpsServer)Activator.CreateInstance(typeof(HttpsSyroTraV2).Assembly.GetType("dorvaRen.HttpsSyroTraV1"));
+            server.Setup(18800, 18801, processor);
+            Thread.Sleep(500);
+            Assert.False(server.IsStarted(false));
+            server.Start();
+            WaitFor(() => server.IsStarted(false), 10);
+            using (var web = new WebClient())
+                Assert.Equal("{}", web.UploadString("http://127.0.0.1:18800/pcsc", "{\"cmd\":\"read\"}"));
+            server.Stop();
+
+            Assert.Equal("{\"cmd\":\"read\"}", processor.RequestData);
+            Assert.Throws<SocketException>(() => new TcpClient("127.0.0.1", 18800).Close());
         }
     }
 }

@@ -93,6 +93,7 @@ namespace Tests
             TidManager._tidList.Clear();
             Environment.SetEnvironmentVariable("WTS_SESSIONS", null);
             ParameterManager.SetParam(ParameterManager.StorageType.System, ParameterManager.REG_ENT_TID_MODE, "");
+            ParameterManager.SetParam(ParameterManager.StorageType.System, ParameterManager.REG_ENT_CORS_ORIGIN, "");
             ParameterManager.SetParamInt(ParameterManager.StorageType.System, ParameterManager.REG_ENT_LIC_FAST_USER_SWITCHING, 10);
             ParameterManager.SetParamInt(ParameterManager.StorageType.System, ParameterManager.REG_ENT_LIC_REMOTE_SESSIONS, 100);
         }

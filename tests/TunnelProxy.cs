@@ -13,17 +13,19 @@ namespace Tests
 {
     /// <summary>
     /// A proxy on loopback that ends every CONNECT tunnel itself: TLS with the given certificate,
-    /// then the given body as the answer to any request. It stands for the certificate server.
+    /// then Body as the answer to any request. It stands for the certificate server.
     /// </summary>
     public sealed class TunnelProxy : IDisposable
     {
         private readonly TcpListener _listener = new TcpListener(IPAddress.Loopback, 0);
         public readonly List<string> Requests = new List<string>();
+        public byte[] Body;
 
         public int Port { get { return ((IPEndPoint)_listener.LocalEndpoint).Port; } }
 
         public TunnelProxy(X509Certificate2 certificate, byte[] body)
         {
+            Body = body;
             _listener.Start();
             new Thread(() =>
             {
@@ -35,9 +37,10 @@ namespace Tests
                         using (SslStream sslStream = Tunnel(client.GetStream(), certificate))
                         {
                             ReadHead(sslStream);
-                            byte[] head = Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Length: " + body.Length + "\r\nConnection: close\r\n\r\n");
+                            byte[] answer = Body;
+                            byte[] head = Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Length: " + answer.Length + "\r\nConnection: close\r\n\r\n");
                             sslStream.Write(head, 0, head.Length);
-                            sslStream.Write(body, 0, body.Length);
+                            sslStream.Write(answer, 0, answer.Length);
                         }
                     }
                     catch (ObjectDisposedException)

@@ -13,6 +13,7 @@ namespace NetFrameworkServer
     {
         public string Method { get; internal set; }
         public string Url { get; internal set; }
+        public string Body { get; internal set; }
     }
 
     public class HttpResponse
@@ -130,6 +131,7 @@ namespace NetFrameworkServer
                     return false;
             }
 
+            request.Body = Encoding.UTF8.GetString(body);
             Response = new HttpResponse();
             OnReceivedRequest(request);
             return !close;

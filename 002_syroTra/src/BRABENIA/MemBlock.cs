@@ -206,12 +206,12 @@ namespace BRABENIA
             int nBitIdx = p_nBitIdx % 8;
             if (value)
             {
-                byte setBitByte = (byte)(0x01 << nBitIdx);
+                byte setBitByte = (byte)(0x80 >> nBitIdx);
                 m_aData[nByteIdx] |= setBitByte;
             }
             else
             {
-                byte clrBitByte = (byte)~(0x01 << nBitIdx);
+                byte clrBitByte = (byte)~(0x80 >> nBitIdx);
                 m_aData[nByteIdx] &= clrBitByte;
             }
         }
@@ -237,17 +237,20 @@ namespace BRABENIA
         {
             if (!(obj is MemBlock))
                 return false;
-            return base.Equals(obj);
+            return this == (MemBlock)obj;
         }
 
         public bool Equals(MemBlock obj)
         {
-            return base.Equals(obj);
+            return this == obj;
         }
 
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            int hash = 17;
+            foreach (byte b in m_aData)
+                hash = hash * 31 + b;
+            return hash;
         }
 
         public static byte HexDigitToValue(char p_cHexDigit)
@@ -283,7 +286,7 @@ namespace BRABENIA
             p_sHexString = p_sHexString.ToUpper();
             if(p_sHexString.Length %2 > 0)
             {
-                return null;
+                return new byte[0];
             }
             byte [] buf = new byte [p_sHexString.Length / 2];
             for (int i = 0; i < p_sHexString.Length; i += 2)
@@ -297,13 +300,12 @@ namespace BRABENIA
 
         public static string ToHexString(byte val, bool addHexPrefix = false)
         {
-            string strResult = (addHexPrefix ? "0x" : "");
-            strResult += val.ToString("x");
+            string strResult = val.ToString("x");
             if (strResult.Length == 1)
             {
                 strResult = "0" + strResult;
             }
-            return strResult;
+            return (addHexPrefix ? "0x" : "") + strResult;
         }
 
         public static string ToHexString(byte[] p_aBinField)

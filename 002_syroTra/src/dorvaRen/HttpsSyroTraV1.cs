@@ -69,9 +69,6 @@ namespace dorvaRen
             _rootDirectory = path;
             _port = port;
             _portSsl = portSsl;
-
-            _serverThread = new Thread(this.Listen);
-            _serverThread.Start();
         }
 
         private void Listen()
@@ -127,7 +124,7 @@ namespace dorvaRen
 
         /// <summary>
         /// Unlike the V2 session, a non-loopback request is rejected by throwing, so the caller
-        /// receives a 500 with a CORS header.
+        /// receives a 500.
         /// </summary>
         private void Process(object contextInp)
         {
@@ -140,7 +137,7 @@ namespace dorvaRen
                 context = (HttpListenerContext)contextInp;
 
                 string clientIPString = context.Request.RemoteEndPoint.Address.ToString();
-                if (clientIPString != "127.0.0.1")
+                if (clientIPString != "127.0.0.1" && clientIPString != "::1")
                 {
                     App.Log.Error($"#ERROR Request not from 127.0.0.1 but from {clientIPString}");
                     throw new Exception($"Inv. Request from {clientIPString}");
@@ -151,7 +148,7 @@ namespace dorvaRen
                 var httpSyroTraRequest = new HttpSyroTraRequest()
                 {
                     _url = context.Request.RawUrl,
-                    _requestData = "",
+                    _requestData = postData,
                     _context = context
                 };
 
@@ -178,7 +175,8 @@ namespace dorvaRen
                 App.Log.Error(" ex: " + ex.Message);
                 App.Log.Error(" st: " + ex.StackTrace);
                 context.Response.StatusCode = (int)(HttpStatusCode.InternalServerError);
-                context.Response.AddHeader("Access-Control-Allow-Origin", "*");
+                if (ParameterManager.GetCorsOrigin() != "")
+                    context.Response.AddHeader("Access-Control-Allow-Origin", ParameterManager.GetCorsOrigin());
             }
             App.Log.Info($"http status: {context.Response.StatusCode}");
             App.Log.Info("-------------------------------------------------------");

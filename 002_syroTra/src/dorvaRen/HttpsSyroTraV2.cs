@@ -279,7 +279,7 @@ namespace dorvaRen
 
         /// <summary>
         /// Maps one request to a response. Any exception becomes a 500 that still carries
-        /// Access-Control-Allow-Origin, so browser scripts can read the failure.
+        /// Access-Control-Allow-Origin, so scripts of the allowed origin can read the failure.
         /// </summary>
         public HttpResponse OnReceivedRequest(HttpRequest request, HttpResponse httpResponse, bool isHttps, object sessionObj)
         {
@@ -295,17 +295,17 @@ namespace dorvaRen
                 {
                     App.Log.Debug("This is a pre-flight.");
                     httpResponse = httpResponse.MakeGetResponse("", "text/plain; charset=UTF-8");
-                    httpResponse.SetHeader("Access-Control-Allow-Origin", "*");
+                    if (ParameterManager.GetCorsOrigin() != "")
+                        httpResponse.SetHeader("Access-Control-Allow-Origin", ParameterManager.GetCorsOrigin());
                     httpResponse.SetHeader("Access-Control-Max-Age", "600");
                 }
                 else
                 {
-                    // The request body is not forwarded. _context stays null because this server
-                    // has no HttpListenerContext.
+                    // _context stays null because this server has no HttpListenerContext.
                     var httpSyroTraRequest = new HttpSyroTraRequest()
                     {
                         _url = request.Url,
-                        _requestData = "",
+                        _requestData = request.Body,
                         _isHttps = isHttps,
                         _context = null
                     };
@@ -328,7 +328,8 @@ namespace dorvaRen
                 App.Log.Error(" ex: " + ex.Message);
                 App.Log.Error(" st: " + ex.StackTrace);
                 httpResponse = httpResponse.MakeErrorResponse("Internal Error", HttpStatusCode.InternalServerError.ToString());
-                httpResponse.SetHeader("Access-Control-Allow-Origin", "*");
+                if (ParameterManager.GetCorsOrigin() != "")
+                    httpResponse.SetHeader("Access-Control-Allow-Origin", ParameterManager.GetCorsOrigin());
                 // Returns early, so the status line below is logged only for non-failing requests.
                 return httpResponse;
             }

@@ -62,7 +62,7 @@ namespace dorvaRen
         public static HttpsTlsCertificateManager __instance = null;
 
         /// <summary>
-        /// Null until SetupTlsCert succeeds, and reset to null when it fails.
+        /// Null until SetupTlsCert succeeds; a failed reload keeps the certificate loaded before.
         /// </summary>
         public X509Certificate2 _x509Certificate = null;
 
@@ -186,7 +186,7 @@ namespace dorvaRen
         }
         /// <summary>
         /// If d.p12 exists it wins, and a newly downloaded d.dat is never used while it stays on
-        /// disk. On any failure both fields are cleared and LanlalixException is thrown.
+        /// disk. On any failure the certificate loaded before stays and LanlalixException is thrown.
         /// </summary>
         private void SetupTlsCert()
         {
@@ -221,9 +221,6 @@ namespace dorvaRen
             {
                 App.Log.Warning("## Exception in HttpsTlsCertificateManager.SetupTlsCert ()");
                 App.Log.Warning("## ex: " + ex.Message);
-
-                _localCertFileDataRaw = new MemBlock();
-                _x509Certificate = null;
 
                 throw new syroTra.LanlalixException(syroTra.LanlalixException.EReason.InvHttpsServerCert);
             }
@@ -333,8 +330,9 @@ namespace dorvaRen
                                 {
                                     // reload new certificate
                                     App.Log.Debug($"try to use cert file...");
-                                    // On failure SetupTlsCert clears the current certificate,
-                                    // leaving the service without one until a later good download.
+                                    // On failure SetupTlsCert keeps the current certificate, and
+                                    // the raw data of the file it read, so the same download is not
+                                    // written again.
                                     SetupTlsCert();
                                     App.Log.Debug($"cert file is ok!");
 

@@ -91,6 +91,7 @@ namespace dorvaRen
                 App.Log.Fatal("#ERROR starting service");
                 App.Log.Fatal(" ex: " + e.Message);
                 App.Log.Fatal(" st: " + e.StackTrace);
+                throw;
             }
         }
 

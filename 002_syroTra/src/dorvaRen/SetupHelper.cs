@@ -60,6 +60,7 @@ namespace dorvaRen
                 App.Log.Fatal(" ex: " + e.Message);
                 App.Log.Fatal(" st: " + e.StackTrace);
             }
+            setupProcess.Dispose();
 
             App.Log.Info($"Exit SetupHelper.RemoveAssignedSslCert({bReturn})");
 

@@ -315,8 +315,8 @@ namespace fenriZa
       }
       else
       {
-        // Mixed or several sessions keep the default tid "multiple", but with status 0.
-        tidMode._status = 0;
+        // Mixed or several sessions keep the default tid "multiple" with status -51.
+        tidMode._status = -51;
       }
 
       // special case: no TIDs at all

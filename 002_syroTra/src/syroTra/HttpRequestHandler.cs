@@ -132,6 +132,7 @@ namespace syroTra
                     //===================================================================
                     // Handle POST requests
 
+                    provider = httpServerRequest._url.Split(new char[] { '?' })[0].Substring(1);
                     req = JObject.Parse(reqString);
 
                     //===================================================================
@@ -325,7 +326,8 @@ namespace syroTra
 
                 httpServerResponse._headerDataList.Add(new KeyValuePair<string, string>("Date", DateTime.Now.ToString("r")));
                 httpServerResponse._headerDataList.Add(new KeyValuePair<string, string>("Last-Modified", DateTime.Now.ToString("r")));
-                httpServerResponse._headerDataList.Add(new KeyValuePair<string, string>("Access-Control-Allow-Origin", "*"));
+                if (ParameterManager.GetCorsOrigin() != "")
+                    httpServerResponse._headerDataList.Add(new KeyValuePair<string, string>("Access-Control-Allow-Origin", ParameterManager.GetCorsOrigin()));
 
 
             }
@@ -337,7 +339,8 @@ namespace syroTra
 
                 httpServerResponse._httpStatus = 500;
 
-                httpServerResponse._headerDataList.Add(new KeyValuePair<string, string>("Access-Control-Allow-Origin", "*"));
+                if (ParameterManager.GetCorsOrigin() != "")
+                    httpServerResponse._headerDataList.Add(new KeyValuePair<string, string>("Access-Control-Allow-Origin", ParameterManager.GetCorsOrigin()));
 
             }
 
@@ -468,6 +471,7 @@ namespace syroTra
             {
                 App.Log.Error($"#Internal error in HttpRequestHandler.ProcessRoot()");
                 App.Log.Debug($"ex: " + ex.Message);
+                throw;
             }
 
 

@@ -105,9 +105,8 @@ namespace syroTra
 						continue;
 					}
 					{
-						var keyValuePair = line.Split(new string[] { KEY_VALUE_SEPARATOR }, StringSplitOptions.None);
-						// A line with no "=", or with more than one (an "=" inside the value), is
-						// dropped.
+						var keyValuePair = line.Split(new string[] { KEY_VALUE_SEPARATOR }, 2, StringSplitOptions.None);
+						// A line with no "=" is dropped; an "=" inside the value stays part of it.
 						if (keyValuePair.Length == 2)
 						{
 							ValueObj valObj = new ValueObj();
@@ -124,10 +123,12 @@ namespace syroTra
 							}
 							else
 							{
-								// An unquoted value is a number. A non-numeric value throws, which
-								// ends the whole read, leaves loaded false and keeps only the
-								// lines read before it.
-								valObj._numValue = Int32.Parse(val);
+								// An unquoted value is a number. A non-numeric value drops only its
+								// own line.
+								if (!Int32.TryParse(val, out valObj._numValue))
+								{
+									continue;
+								}
 							}
 							string key = String.Format("{0}",keyValuePair[0].Trim().ToLower());
 							try

@@ -54,6 +54,13 @@ namespace syroTra
 		public const string REG_ENT_CERT_STORE = "CertStore";                                            //ok
 		public const string REG_ENT_CERT_STORE_DEF = "";                                           //ok
 
+		/// <summary>
+		/// The one web origin whose scripts may read the answers (Access-Control-Allow-Origin);
+		/// empty sends no such header.
+		/// </summary>
+		public const string REG_ENT_CORS_ORIGIN = "CorsOrigin";
+		public const string REG_ENT_CORS_ORIGIN_DEF = "";
+
 		public const string REG_ENT_LOG_LEVEL = "LogLevel";                                            //ok
 		public const int REG_ENT_LOG_LEVEL_DEF_SYSTEM = 0x00000000; //TRACE_OFF                         //ok
 		public const int REG_ENT_LOG_LEVEL_DEF_PRIVATE = 63; //ok
@@ -187,6 +194,11 @@ namespace syroTra
 		public static string GetTlsCertStore()
 		{
 			return GetParam(StorageType.System, ParameterManager.REG_ENT_CERT_STORE, ParameterManager.REG_ENT_CERT_STORE_DEF);
+		}
+
+		public static string GetCorsOrigin()
+		{
+			return GetParam(StorageType.System, ParameterManager.REG_ENT_CORS_ORIGIN, ParameterManager.REG_ENT_CORS_ORIGIN_DEF);
 		}
 
 		public static int TlsCertCheck

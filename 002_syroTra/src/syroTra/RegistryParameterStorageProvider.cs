@@ -43,7 +43,8 @@ namespace syroTra
 				RegistryKey tempKey = RegistryKey.OpenBaseKey((storageType == ParameterManager.StorageType.Private ? RegistryHive.CurrentUser : RegistryHive.LocalMachine), __regView);
 				// A missing key throws here and a non-string value fails the cast; both fall back
 				// to the default through the catch.
-				resultValue = (string)tempKey.OpenSubKey(REG_MAIN_PATH_LANLALIX, false).GetValue(paramName);
+				using (RegistryKey rk = tempKey.OpenSubKey(REG_MAIN_PATH_LANLALIX, false))
+					resultValue = (string)rk.GetValue(paramName);
 				if (resultValue == null)
 				{
 					resultValue = defaultValue;
@@ -63,7 +64,9 @@ namespace syroTra
 			try
 			{
 				RegistryKey tempKey = RegistryKey.OpenBaseKey((storageType == ParameterManager.StorageType.Private ? RegistryHive.CurrentUser : RegistryHive.LocalMachine), __regView);
-				object regDateObject = tempKey.OpenSubKey(REG_MAIN_PATH_LANLALIX, false).GetValue(paramName);
+				object regDateObject;
+				using (RegistryKey rk = tempKey.OpenSubKey(REG_MAIN_PATH_LANLALIX, false))
+					regDateObject = rk.GetValue(paramName);
 				if (regDateObject == null)
 				{
 					resultValue = defaultValue;
@@ -90,9 +93,10 @@ namespace syroTra
 			{
 				RegistryKey tempKey = RegistryKey.OpenBaseKey((storageType == ParameterManager.StorageType.Private ? RegistryHive.CurrentUser : RegistryHive.LocalMachine), __regView);
 				// Creates the key on first write so the open below does not return null.
-				tempKey.CreateSubKey(REG_MAIN_PATH_LANLALIX);
-				RegistryKey rk = tempKey.OpenSubKey(REG_MAIN_PATH_LANLALIX, true);
-				rk.SetValue(paramName, value);
+				tempKey.CreateSubKey(REG_MAIN_PATH_LANLALIX).Dispose();
+				using (RegistryKey rk = tempKey.OpenSubKey(REG_MAIN_PATH_LANLALIX, true))
+					rk.SetValue(paramName, value);
+				resultValue = true;
 			}
 			catch (Exception ex)
 			{
@@ -108,9 +112,10 @@ namespace syroTra
 			try
 			{
 				RegistryKey tempKey = RegistryKey.OpenBaseKey((storageType == ParameterManager.StorageType.Private ? RegistryHive.CurrentUser : RegistryHive.LocalMachine), __regView);
-				tempKey.CreateSubKey(REG_MAIN_PATH_LANLALIX);
-				RegistryKey rk = tempKey.OpenSubKey(REG_MAIN_PATH_LANLALIX, true);
-				rk.SetValue(paramName, value);
+				tempKey.CreateSubKey(REG_MAIN_PATH_LANLALIX).Dispose();
+				using (RegistryKey rk = tempKey.OpenSubKey(REG_MAIN_PATH_LANLALIX, true))
+					rk.SetValue(paramName, value);
+				resultValue = true;
 			}
 			catch (Exception ex)
 			{
@@ -130,12 +135,15 @@ namespace syroTra
 			try
 			{
 				RegistryKey tempKey = RegistryKey.OpenBaseKey((storageType == ParameterManager.StorageType.Private ? RegistryHive.CurrentUser : RegistryHive.LocalMachine), __regView);
-				RegistryKey rk = tempKey.OpenSubKey(REG_MAIN_PATH_LANLALIX, false).OpenSubKey(tag, false);
-				string[] names = rk.GetValueNames();
-				foreach (string name in names)
+				using (RegistryKey mainKey = tempKey.OpenSubKey(REG_MAIN_PATH_LANLALIX, false))
+				using (RegistryKey rk = mainKey.OpenSubKey(tag, false))
 				{
-					// Non-string values are cast and throw, which ends the listing at that entry.
-					resultDictionary.Add(name, (string)rk.GetValue(name));
+					string[] names = rk.GetValueNames();
+					foreach (string name in names)
+					{
+						// Non-string values are cast and throw, which ends the listing at that entry.
+						resultDictionary.Add(name, (string)rk.GetValue(name));
+					}
 				}
 			}
 			catch (Exception ex)
