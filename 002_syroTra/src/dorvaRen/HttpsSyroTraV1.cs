@@ -175,8 +175,9 @@ namespace dorvaRen
                 App.Log.Error(" ex: " + ex.Message);
                 App.Log.Error(" st: " + ex.StackTrace);
                 context.Response.StatusCode = (int)(HttpStatusCode.InternalServerError);
-                if (ParameterManager.GetCorsOrigin() != "")
-                    context.Response.AddHeader("Access-Control-Allow-Origin", ParameterManager.GetCorsOrigin());
+                string corsOrigin = ParameterManager.GetCorsOrigin();
+                if (corsOrigin != "")
+                    context.Response.AddHeader("Access-Control-Allow-Origin", corsOrigin);
             }
             App.Log.Info($"http status: {context.Response.StatusCode}");
             App.Log.Info("-------------------------------------------------------");

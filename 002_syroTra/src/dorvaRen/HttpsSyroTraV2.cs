@@ -295,8 +295,9 @@ namespace dorvaRen
                 {
                     App.Log.Debug("This is a pre-flight.");
                     httpResponse = httpResponse.MakeGetResponse("", "text/plain; charset=UTF-8");
-                    if (ParameterManager.GetCorsOrigin() != "")
-                        httpResponse.SetHeader("Access-Control-Allow-Origin", ParameterManager.GetCorsOrigin());
+                    string corsOrigin = ParameterManager.GetCorsOrigin();
+                    if (corsOrigin != "")
+                        httpResponse.SetHeader("Access-Control-Allow-Origin", corsOrigin);
                     httpResponse.SetHeader("Access-Control-Max-Age", "600");
                 }
                 else
@@ -328,8 +329,9 @@ namespace dorvaRen
                 App.Log.Error(" ex: " + ex.Message);
                 App.Log.Error(" st: " + ex.StackTrace);
                 httpResponse = httpResponse.MakeErrorResponse("Internal Error", HttpStatusCode.InternalServerError.ToString());
-                if (ParameterManager.GetCorsOrigin() != "")
-                    httpResponse.SetHeader("Access-Control-Allow-Origin", ParameterManager.GetCorsOrigin());
+                string corsOrigin = ParameterManager.GetCorsOrigin();
+                if (corsOrigin != "")
+                    httpResponse.SetHeader("Access-Control-Allow-Origin", corsOrigin);
                 // Returns early, so the status line below is logged only for non-failing requests.
                 return httpResponse;
             }

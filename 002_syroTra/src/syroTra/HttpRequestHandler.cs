@@ -326,8 +326,9 @@ namespace syroTra
 
                 httpServerResponse._headerDataList.Add(new KeyValuePair<string, string>("Date", DateTime.Now.ToString("r")));
                 httpServerResponse._headerDataList.Add(new KeyValuePair<string, string>("Last-Modified", DateTime.Now.ToString("r")));
-                if (ParameterManager.GetCorsOrigin() != "")
-                    httpServerResponse._headerDataList.Add(new KeyValuePair<string, string>("Access-Control-Allow-Origin", ParameterManager.GetCorsOrigin()));
+                string corsOrigin = ParameterManager.GetCorsOrigin();
+                if (corsOrigin != "")
+                    httpServerResponse._headerDataList.Add(new KeyValuePair<string, string>("Access-Control-Allow-Origin", corsOrigin));
 
 
             }
@@ -339,8 +340,9 @@ namespace syroTra
 
                 httpServerResponse._httpStatus = 500;
 
-                if (ParameterManager.GetCorsOrigin() != "")
-                    httpServerResponse._headerDataList.Add(new KeyValuePair<string, string>("Access-Control-Allow-Origin", ParameterManager.GetCorsOrigin()));
+                string corsOrigin = ParameterManager.GetCorsOrigin();
+                if (corsOrigin != "")
+                    httpServerResponse._headerDataList.Add(new KeyValuePair<string, string>("Access-Control-Allow-Origin", corsOrigin));
 
             }
 
