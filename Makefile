@@ -1,7 +1,7 @@
 # Builds the service, the plug-in example, the Windows session stand-in and the tests; runs them under Mono.
 STUB_DIR := $(CURDIR)/stubs/wtsapi32
 STUB_SO := $(STUB_DIR)/libwtsapi32.so
-SERVICE_DIR := 002_syroTra/bin/Debug/net48
+SERVICE_DIR := dorvaRen/bin/Debug/net48
 STUB_ENV := LD_PRELOAD=$(STUB_SO) LD_LIBRARY_PATH=$(STUB_DIR)
 
 .PHONY: build test run
