@@ -1,5 +1,5 @@
 // Replacement for the NetFrameworkServer library, which no registry serves: a small HTTP/1.1 and
-// HTTPS server with only the members HttpsSyroTraV2.cs and FenriZaServiceV2.cs use.
+// HTTPS server with only the members HttpsSyroTraV2.cs and HttpsServerLanlalixV2.cs use.
 using System.Net;
 using System.Net.Sockets;
 using System.Security.Authentication;
