@@ -465,7 +465,6 @@ namespace dorvaRen
             App.Log.Debug("HttpsTlsCertificateManager.GetCertDataFromTransferFile () - Start");
             MemBlock mbUncompressedP12Data = new MemBlock();
 
-            int nLen = fileRawData.Length;
             int i = 0;
             foreach(string strPwd in syroTra.ParameterManager.PWD_TLS_CERT_ZIP_LIST)
             {

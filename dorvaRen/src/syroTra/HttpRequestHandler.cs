@@ -317,9 +317,6 @@ namespace syroTra
 
                 App.Log.Info($"OUT: <= {retString}");
 
-                System.Text.ASCIIEncoding asen = new System.Text.ASCIIEncoding();
-                System.Text.UTF8Encoding utf8en = new System.Text.UTF8Encoding();
-
                 httpServerResponse._httpStatus = 200;
                 httpServerResponse._contentType = contentType;
                 httpServerResponse._responseData = retString;

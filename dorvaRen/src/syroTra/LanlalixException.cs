@@ -144,7 +144,7 @@ namespace syroTra
 		public static string StatusDesc(EReason reason)
 		{
 			string retVal = "Unknown Error";
-			if (((int)reason <= (int)EReason.IsoExceptionStart) && ((int)reason >= (int)EReason.IsoExceptionStop))
+			if ((reason <= EReason.IsoExceptionStart) && (reason >= EReason.IsoExceptionStop))
 			{
 				retVal = BRABENIA.Iso7816Exception.StatusDesc((BRABENIA.Iso7816Exception.EReason)((int)reason-(int)EReason.IsoExceptionStart));
 			}

@@ -416,7 +416,7 @@ namespace syroTra
 		public static Dictionary<string,string> GetPluginList()
 		{
 			// Asks the provider for the entries under the "plugins" key in System scope.
-			return __parameterStorageProvider.EnumParameterValues(StorageType.System, REG_SUBHIVE_PLUGINS); ;
+			return __parameterStorageProvider.EnumParameterValues(StorageType.System, REG_SUBHIVE_PLUGINS);
 		}
 	}
 }
