@@ -31,7 +31,7 @@ namespace fenriZa
       public TidMode()
       {
         // default
-        _status = -51; // Multiple Clients vorhanden
+        _status = (int)syroTra.LanlalixException.EReason.TidNoActiveStations; // Multiple Clients vorhanden
         _tid = "multiple";
       }
     }
@@ -214,12 +214,12 @@ namespace fenriZa
 
           // An entry is removed only after 120 seconds without a successful check. Last success
           // 100 s ago: kept; 130 s ago: removed.
-          if (ts.TotalSeconds > 120)
+          if (ts.TotalSeconds > syroTra.ParameterManager.LANLALIX_TID_TIMEOUT)
           { 
             // remove it
             delCount++;
             _tidList.RemoveAt (i);
-            BRABENIA.App.Log.Debug (String.Format (" -> killing TID {0} ({1}/{2} seconds)", tidObj._tid, ts.TotalSeconds, 120));
+            BRABENIA.App.Log.Debug (String.Format (" -> killing TID {0} ({1}/{2} seconds)", tidObj._tid, ts.TotalSeconds, syroTra.ParameterManager.LANLALIX_TID_TIMEOUT));
           }
         }
       }
@@ -298,12 +298,12 @@ namespace fenriZa
           }
           else
           {
-            tidMode._status = -52;
+            tidMode._status = (int)syroTra.LanlalixException.EReason.TidNoActiveConsole;
           }
         }
         else
         {
-          tidMode._status = -52;
+          tidMode._status = (int)syroTra.LanlalixException.EReason.TidNoActiveConsole;
         }
       }
       else if (procotolCountRemote == 1 && protocolCountLocalConsole == 0)
@@ -316,7 +316,7 @@ namespace fenriZa
       else
       {
         // Mixed or several sessions keep the default tid "multiple" with status -51.
-        tidMode._status = -51;
+        tidMode._status = (int)syroTra.LanlalixException.EReason.TidNoActiveStations;
       }
 
       // special case: no TIDs at all

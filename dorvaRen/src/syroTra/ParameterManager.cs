@@ -23,8 +23,8 @@ namespace syroTra
 		}
 
 		/// <summary>
-		/// GetLanlalixVersion returns the stored Version setting when present. REG_ENT_VERSION_DEF
-		/// repeats this string and must be changed together with it.
+		/// GetLanlalixVersion returns the stored Version setting when present, else this one
+		/// (REG_ENT_VERSION_DEF).
 		/// </summary>
 		public const string LANLALIX_VERSION = "1.8.4.0";
 		public const string URL_SYSINFO = "http://127.0.0.1:8800";
@@ -49,7 +49,7 @@ namespace syroTra
 		public const string REG_ENT_TID_MODE_DEF = "";
 
 		public const string REG_ENT_VERSION = "Version";                                             //ok
-		public const string REG_ENT_VERSION_DEF = "1.8.4.0";                                           //ok
+		public const string REG_ENT_VERSION_DEF = LANLALIX_VERSION;                                      //ok
 
 		public const string REG_ENT_CERT_STORE = "CertStore";                                            //ok
 		public const string REG_ENT_CERT_STORE_DEF = "";                                           //ok
@@ -205,8 +205,7 @@ namespace syroTra
 		{
 			get
 			{
-				// The literal 1 equals REG_ENT_TLS_CERT_CHECK_DEF, so change both together.
-				return GetParamInt(StorageType.System, ParameterManager.REG_ENT_TLS_CERT_CHECK, 1);
+				return GetParamInt(StorageType.System, ParameterManager.REG_ENT_TLS_CERT_CHECK, ParameterManager.REG_ENT_TLS_CERT_CHECK_DEF);
 			}
 		}
 
