@@ -168,7 +168,7 @@ namespace fenriZa
     }
 
     //-------------------------------------------
-    public static TidObj GetTidObjForWtsSesessionId(int wtsSessionId)
+    public static TidObj GetTidObjForWtsSessionId(int wtsSessionId)
     {
       // Returns the first entry in this WTS session, or null after dumping the list.
       for (int i = 0; i < _tidList.Count; i++)
@@ -232,10 +232,10 @@ namespace fenriZa
     {
       BRABENIA.App.Log.Info("TidManager.GetTidMode() - Start");
 
-      int         procotolCountRemote = 0;
+      int         protocolCountRemote = 0;
       int         protocolCountLocalConsole = 0;
-      int         activeConsoleSesionId = -1;
-      string      tidConsole = "";
+      int         activeConsoleSessionId = -1;
+      string      tidRemote = "";
 
       TidMode tidMode = new TidMode();
 
@@ -254,8 +254,8 @@ namespace fenriZa
         return tidMode;
       }
 
-      activeConsoleSesionId = BRABENIA.SysInfo.GetActiveConsoleSessionId ();
-      BRABENIA.App.Log.Debug (String.Format ("activeConsoleSesionId={0}", activeConsoleSesionId));
+      activeConsoleSessionId = BRABENIA.SysInfo.GetActiveConsoleSessionId ();
+      BRABENIA.App.Log.Debug (String.Format ("activeConsoleSessionId={0}", activeConsoleSessionId));
 
       BRABENIA.App.Log.Debug ("enumerating Sessions:");
 
@@ -276,20 +276,20 @@ namespace fenriZa
           default:
             // When several remote sessions exist this holds the last one in list order. It is used
             // only when exactly one remote session exists.
-            tidConsole = item._tid;
-            procotolCountRemote++;
+            tidRemote = item._tid;
+            protocolCountRemote++;
             break;
         }
       }
 
       // With no remote sessions, the terminal in the active console session is chosen. Status -52
       // means there is no active console session or no terminal is registered in it.
-      if (procotolCountRemote == 0)
+      if (protocolCountRemote == 0)
       {
         // only console clients
-        if (activeConsoleSesionId != -1)
+        if (activeConsoleSessionId != -1)
         {
-          var tidObj = GetTidObjForWtsSesessionId (activeConsoleSesionId);
+          var tidObj = GetTidObjForWtsSessionId (activeConsoleSessionId);
           if (tidObj != null)
           {
             // use "console" TID
@@ -306,12 +306,12 @@ namespace fenriZa
           tidMode._status = (int)syroTra.LanlalixException.EReason.TidNoActiveConsole;
         }
       }
-      else if (procotolCountRemote == 1 && protocolCountLocalConsole == 0)
+      else if (protocolCountRemote == 1 && protocolCountLocalConsole == 0)
       {
         // one clients (remmote)
         tidMode._status = 0;
         // Exactly one remote terminal and no console terminal: that remote tid is used.
-        tidMode._tid    = tidConsole;
+        tidMode._tid    = tidRemote;
       }
       else
       {

@@ -441,7 +441,7 @@ namespace syroTra
                     int templateSize = idxSessionDataSetStop - idxSessionDataSetStart - "%SESSION_DATA_SET_START%".Length;
                     string template = retString.Substring(idxSessionDataSetStart + "%SESSION_DATA_SET_START%".Length, templateSize);
 
-                    string boforeTemplate = retString.Substring(0, idxSessionDataSetStart);
+                    string beforeTemplate = retString.Substring(0, idxSessionDataSetStart);
                     string afterTemplate = retString.Substring(idxSessionDataSetStop + "%SESSION_DATA_SET_STOP%".Length);
 
                     int idCount = 0;
@@ -461,7 +461,7 @@ namespace syroTra
                         sessionDataSetString += thisTemplate;
                     }
 
-                    retString = boforeTemplate + sessionDataSetString + afterTemplate;
+                    retString = beforeTemplate + sessionDataSetString + afterTemplate;
 
                 }
 
