@@ -35,24 +35,24 @@ namespace syroTra
 		public const string URL_NEW_TLS_CERT = "https://dp.vendor-updates.example/lanlalix/d.dat";
 
 		public const string REG_ENT_ISSETUP = "IsSetup";
-		public const int REG_ENT_ISSETUP_DEF = 0;                                                      //ok
+		public const int REG_ENT_ISSETUP_DEF = 0;
 
-		public const string REG_ENT_LIC_REMOTE_SESSIONS = "LicRemoteSessions";                          //ok
-		public const int REG_ENT_LIC_REMOTE_SESSIONS_DEF = 100;                                         //ok
+		public const string REG_ENT_LIC_REMOTE_SESSIONS = "LicRemoteSessions";
+		public const int REG_ENT_LIC_REMOTE_SESSIONS_DEF = 100;
 
-		public const string REG_ENT_LIC_FAST_USER_SWITCHING = "LicFastUserSwitching";                 //ok
-		public const int REG_ENT_LIC_FAST_USER_SWITCHING_DEF = 10;                                    //ok
+		public const string REG_ENT_LIC_FAST_USER_SWITCHING = "LicFastUserSwitching";
+		public const int REG_ENT_LIC_FAST_USER_SWITCHING_DEF = 10;
 
-		public const string REG_ENT_TID_MODE = "TidMode";                                              //ok
-		public const string REG_ENT_TID = "tid";                                                      //ok
+		public const string REG_ENT_TID_MODE = "TidMode";
+		public const string REG_ENT_TID = "tid";
 		public const string REG_ENT_TID_DEF = "";
 		public const string REG_ENT_TID_MODE_DEF = "";
 
-		public const string REG_ENT_VERSION = "Version";                                             //ok
-		public const string REG_ENT_VERSION_DEF = LANLALIX_VERSION;                                      //ok
+		public const string REG_ENT_VERSION = "Version";
+		public const string REG_ENT_VERSION_DEF = LANLALIX_VERSION;
 
-		public const string REG_ENT_CERT_STORE = "CertStore";                                            //ok
-		public const string REG_ENT_CERT_STORE_DEF = "";                                           //ok
+		public const string REG_ENT_CERT_STORE = "CertStore";
+		public const string REG_ENT_CERT_STORE_DEF = "";
 
 		/// <summary>
 		/// The one web origin whose scripts may read the answers (Access-Control-Allow-Origin);
@@ -61,53 +61,53 @@ namespace syroTra
 		public const string REG_ENT_CORS_ORIGIN = "CorsOrigin";
 		public const string REG_ENT_CORS_ORIGIN_DEF = "";
 
-		public const string REG_ENT_LOG_LEVEL = "LogLevel";                                            //ok
-		public const int REG_ENT_LOG_LEVEL_DEF_SYSTEM = 0x00000000; //TRACE_OFF                         //ok
-		public const int REG_ENT_LOG_LEVEL_DEF_PRIVATE = 63; //ok
+		public const string REG_ENT_LOG_LEVEL = "LogLevel";
+		public const int REG_ENT_LOG_LEVEL_DEF_SYSTEM = 0x00000000; //TRACE_OFF
+		public const int REG_ENT_LOG_LEVEL_DEF_PRIVATE = 63;
 
-		public const string REG_ENT_LOG_FILE = "LogFile";                                           //ok
-		public const string REG_ENT_LOG_FILE_DEF = "";                                              //ok
+		public const string REG_ENT_LOG_FILE = "LogFile";
+		public const string REG_ENT_LOG_FILE_DEF = "";
 
-		public const int LANLALIX_TID_TIMEOUT = 120;                                                   //ok
+		public const int LANLALIX_TID_TIMEOUT = 120;
 
-		public const string REG_ENT_TLS_CERT_CHECK = "TlsCertCheck";                                         //ok
-		public const int REG_ENT_TLS_CERT_CHECK_DEF = 1;                                                    //ok
+		public const string REG_ENT_TLS_CERT_CHECK = "TlsCertCheck";
+		public const int REG_ENT_TLS_CERT_CHECK_DEF = 1;
 
-		public const string REG_ENT_TLS_CERT_LAST_CHECK_DATETIME = "TlsCertLastCheckDateTime";              //ok
-		public const string REG_ENT_TLS_CERT_LAST_CHECK_DATETIME_DEF = "";                       //ok
+		public const string REG_ENT_TLS_CERT_LAST_CHECK_DATETIME = "TlsCertLastCheckDateTime";
+		public const string REG_ENT_TLS_CERT_LAST_CHECK_DATETIME_DEF = "";
 
-		public const string REG_ENT_TLS_CERT_CHECK_SECONDS = "TlsCertCheckSeconds";                  //ok
-		public const int REG_ENT_TLS_CERT_CHECK_SECONDS_DEF = 1 * 60 * 60; // 1h                                        //ok
+		public const string REG_ENT_TLS_CERT_CHECK_SECONDS = "TlsCertCheckSeconds";
+		public const int REG_ENT_TLS_CERT_CHECK_SECONDS_DEF = 1 * 60 * 60; // 1h
 
-		public const string REG_ENT_TLS_CERT_WARN_DAYS_LEFT = "TlsCertWarnDaysLeft";              //ok
-		public const int REG_ENT_TLS_CERT_WARN_DAYS_LEFT_DEF = 30;                                                    //ok
+		public const string REG_ENT_TLS_CERT_WARN_DAYS_LEFT = "TlsCertWarnDaysLeft";
+		public const int REG_ENT_TLS_CERT_WARN_DAYS_LEFT_DEF = 30;
 
-		public const string REG_ENT_TLS_CERT_LAST_CHECK_STATUS = "TlsCertLastCheckStatus";                  //ok
-		public const int REG_ENT_TLS_CERT_LAST_CHECK_STATUS_DEF = -100;//ok
+		public const string REG_ENT_TLS_CERT_LAST_CHECK_STATUS = "TlsCertLastCheckStatus";
+		public const int REG_ENT_TLS_CERT_LAST_CHECK_STATUS_DEF = -100;
 
-		public const string REG_ENT_TLS_CERT_LAST_CHECK_STATUS_INFO = "TlsCertLastCheckStatusInfo";                  //ok
-		public const string REG_ENT_TLS_CERT_LAST_CHECK_STATUS_INFO_DEF = "";                  //ok
+		public const string REG_ENT_TLS_CERT_LAST_CHECK_STATUS_INFO = "TlsCertLastCheckStatusInfo";
+		public const string REG_ENT_TLS_CERT_LAST_CHECK_STATUS_INFO_DEF = "";
 
-		public const string REG_ENT_TLS_CERT_CHECK_FOR_NEW = "TlsCertCheckForNew";                                         //ok
+		public const string REG_ENT_TLS_CERT_CHECK_FOR_NEW = "TlsCertCheckForNew";
 		/// <summary>
 		/// 1 * 60 * 60 = 3600, the same as REG_ENT_TLS_CERT_CHECK_SECONDS_DEF.
 		/// </summary>
-		public const int REG_ENT_TLS_CERT_CHECK_FOR_NEW_DEF = 1 * 60 * 60;                                                    //ok
+		public const int REG_ENT_TLS_CERT_CHECK_FOR_NEW_DEF = 1 * 60 * 60;
 
-		public const string REG_ENT_TLS_CERT_FORCE_DAYS_LEFT = "TlsCertForceDaysLeft";              //ok
+		public const string REG_ENT_TLS_CERT_FORCE_DAYS_LEFT = "TlsCertForceDaysLeft";
 		/// <summary>
-		/// -1 * 4567 = -4567, used as the "not set" marker by ClientUiTlsForceDaysLeftIsSet.
+		/// Used as the "not set" marker by ClientUiTlsForceDaysLeftIsSet.
 		/// Storing exactly -4567 therefore reads as unset.
 		/// </summary>
-		public const int REG_ENT_TLS_CERT_FORCE_DAYS_LEFT_DEF = -1 * 4567;                                           //ok
+		public const int REG_ENT_TLS_CERT_FORCE_DAYS_LEFT_DEF = -4567;
 
-		public const int CONNECTION_LOCK_TIMEOUT = 120000;                 //ok
+		public const int CONNECTION_LOCK_TIMEOUT = 120000;
 
-		public const string REG_ENT_SYSTRAY_STATUS = "SystrayStatus";										//ok
-		public const string REG_ENT_SYSTRAY_NOTIFY = "SystrayNotify";										//ok
+		public const string REG_ENT_SYSTRAY_STATUS = "SystrayStatus";
+		public const string REG_ENT_SYSTRAY_NOTIFY = "SystrayNotify";
 
-		public const string REG_ENT_SESSION_TIMEOUT = "SessionTimeout";                                 //ok
-		public const int REG_ENT_SESSION_TIMEOUT_DEF = 30;                                             //ok
+		public const string REG_ENT_SESSION_TIMEOUT = "SessionTimeout";
+		public const int REG_ENT_SESSION_TIMEOUT_DEF = 30;
 
 		public const string REG_ENT_LANGUAGE_ID = "LangID";
 		public const string REG_ENT_LANGUAGE_ID_DEF = "de";
