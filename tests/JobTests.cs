@@ -14,7 +14,7 @@ using Xunit;
 namespace Tests
 {
     /// <summary>
-    /// One test a job of ../shared/JOBS.md, through the running service as its users reach it.
+    /// One test for each thing the service does, through the running service as its users reach it.
     /// </summary>
     public class JobTests : ServiceTest
     {
@@ -132,8 +132,10 @@ namespace Tests
         [Fact]
         public void CertificateUpdateDownloadsWritesReloadsAndNotifies()
         {
-            // The service's own first check (10 s after its start) is over before the download is routed here.
+            // The service's own first check (10 s after its start) is over before the download is routed
+            // here, and its thread then stops, so only this test's manager downloads.
             WaitFor(() => ParameterManager.TlsCertLastCheckStatus != (int)HttpsTlsCertificateManager.TlsCertStatus.Unknown, 30);
+            HttpsTlsCertificateManager.Instance.Stop();
             byte[] package = CertificateTests.Package(TestHost.CertTwo, ParameterManager.PWD_TLS_CERT_ZIP_LIST[1]);
             IWebProxy savedProxy = WebRequest.DefaultWebProxy;
             File.Delete(TestHost.P12File);
@@ -265,7 +267,7 @@ namespace Tests
     }
 
     /// <summary>
-    /// Job 1. It stops the service, so it runs after all other tests (StopTestsLast).
+    /// Start and stop. It stops the service, so it runs after all other tests (StopTestsLast).
     /// </summary>
     public class StopTests : ServiceTest
     {

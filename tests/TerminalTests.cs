@@ -4,6 +4,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.ServiceModel;
 using System.Threading;
+using BRABENIA;
 using dorvaRen;
 using fenriZa;
 using Newtonsoft.Json.Linq;
@@ -137,11 +138,22 @@ namespace Tests
             server.Setup(18800, 18801, processor);
             Thread.Sleep(500);
             Assert.False(server.IsStarted(false));
-            server.Start();
-            WaitFor(() => server.IsStarted(false), 10);
-            using (var web = new WebClient())
-                Assert.Equal("{}", web.UploadString("http://127.0.0.1:18800/pcsc", "{\"cmd\":\"read\"}"));
-            server.Stop();
+            // Stop aborts the listen thread: under Mono an abort within a log write leaves the log
+            // file open, and every later log write fails. So this server logs nothing.
+            App.Logger serviceLog = App.Log;
+            App.Log = new App.Logger(0, null);
+            try
+            {
+                server.Start();
+                WaitFor(() => server.IsStarted(false), 10);
+                using (var web = new WebClient())
+                    Assert.Equal("{}", web.UploadString("http://127.0.0.1:18800/pcsc", "{\"cmd\":\"read\"}"));
+                server.Stop();
+            }
+            finally
+            {
+                App.Log = serviceLog;
+            }
 
             Assert.Equal("{\"cmd\":\"read\"}", processor.RequestData);
             Assert.Throws<SocketException>(() => new TcpClient("127.0.0.1", 18800).Close());
